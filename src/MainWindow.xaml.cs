@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         {
             LicenseBar.Severity = b.Severity;
             LicenseBar.Title = b.Title;
-            LicenseBar.Message = b.Detail;
+            LicenseBar.Message = b.Message;
             LicenseBar.Visibility = Visibility.Visible;
             LicenseBar.IsOpen = true;
         }
@@ -411,9 +411,9 @@ public sealed partial class MainWindow : Window
             {
                 args.Response = core.Environment.CreateWebResourceResponse(
                     null,
-                    statusCode: 403,
-                    reasonPhrase: "Forbidden",
-                    headers: "Content-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\n");
+                    StatusCode: 403,
+                    ReasonPhrase: "Forbidden",
+                    Headers: "Content-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\n");
             };
             // WebResourceRequested is raised only for requests that match a registered filter. "*"
             // with all contexts and all source kinds covers every request.
@@ -756,7 +756,7 @@ public sealed partial class MainWindow : Window
             EmlLoadStatusText.Text = "Zapisywanie załącznika...";
             var result = await MessageAttachments.SaveAsync(
                 mboxPath, attachment, destination.Path);
-            EmlLoadStatusText.Text = result.Hardened
+            EmlLoadStatusText.Text = result.Blocked
                 ? $"Zapisano załącznik: {attachment.FileName}."
                 : $"Zapisano załącznik: {attachment.FileName} (bez oznaczenia pochodzenia z internetu).";
         }
