@@ -1,7 +1,8 @@
 using MailPreviewer.Desktop.Models;
 using MimeKit;
 using MimeKit.Text;
-using MsgReader.Outlook.Storage;
+using Attachment = MsgReader.Outlook.Storage.Attachment;
+using Message = MsgReader.Outlook.Storage.Message;
 
 namespace MailPreviewer.Desktop.Services;
 
@@ -22,7 +23,7 @@ internal static class MessageAttachments
     /// <summary>Limit liczby obserwowanych elementów, aby wiadomość nie mogła zużyć pamięci.</summary>
     private const int MaxScanned = 256;
     /// <summary>Największy obsługiwany rozmiar pliku wiadomości; większe pliki są odrzucane przed wczytaniem do pamięci.</summary>
-    private const long MaxMessageBytes = 25L * 1024 * 1024;
+    internal const long MaxMessageBytes = 25L * 1024 * 1024;
     private const string ChangedMessage = "Plik wiadomości zmienił się od otwarcia. Otwórz go ponownie.";
 
     /// <summary>
@@ -308,7 +309,7 @@ internal static class MessageAttachments
         return candidate.Data ?? throw new InvalidDataException("Nie udało się odczytać danych załącznika.");
     }
 
-    private static bool IsReferencedInline(string? contentId, string? html)
+    internal static bool IsReferencedInline(string? contentId, string? html)
     {
         if (string.IsNullOrWhiteSpace(contentId) || string.IsNullOrEmpty(html))
         {
