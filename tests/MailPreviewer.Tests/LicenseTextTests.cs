@@ -43,6 +43,17 @@ public class LicenseTextTests
             LicenseText.Describe(Status(AccessKind.Locked, 0, Standard, LicenseErrorCode.Expired)));
     }
 
+    [Fact]
+    public void Import_failure_names_installation_code_storage_or_key_error()
+    {
+        var usable = new LicenseVerification(LicenseErrorCode.Ok, Standard);
+
+        Assert.Contains("(L040)", LicenseText.DescribeImportFailure(new ImportResult(false, usable, "L040")));
+        Assert.EndsWith("(L052).", LicenseText.DescribeImportFailure(new ImportResult(false, usable, "L052")));
+        Assert.Equal(LicenseText.DescribeError(LicenseErrorCode.BadSignature) + " (L004)",
+            LicenseText.DescribeImportFailure(new ImportResult(false, new LicenseVerification(LicenseErrorCode.BadSignature, null), null)));
+    }
+
     private static (InfoBarSeverity, string) Title(LicenseStatus status)
     {
         var banner = LicenseText.Banner(status)!.Value;

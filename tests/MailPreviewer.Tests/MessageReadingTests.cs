@@ -73,7 +73,7 @@ public class MessageReadingTests
     }
 
     [Fact]
-    public async Task Msg_comes_back_with_headers_body_and_attachment_that_saves()
+    public async Task Msg_comes_back_with_headers_bodies_inline_image_and_attachment_that_saves()
     {
         var folder = TestMessages.NewFolder();
         var path = Path.Combine(folder, "wiadomosc.msg");
@@ -86,7 +86,8 @@ public class MessageReadingTests
         Assert.Equal("Jan Kowalski <jan@example.com>", message.From);
         Assert.Contains("anna@example.com", message.To);
         Assert.Equal("Treść raportu", message.TextBody?.Trim());
-        Assert.Null(message.HtmlBody);
+        Assert.Contains("cid:logo@x", message.HtmlBody);
+        Assert.Equal(TestMessages.Png, Assert.Single(message.InlineImages).Data);
         var attachment = Assert.Single(message.Attachments);
         Assert.Equal("raport.txt", attachment.FileName);
 
