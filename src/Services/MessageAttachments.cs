@@ -357,9 +357,10 @@ internal static class MessageAttachments
         }
 
         // CON, NUL, COM1 itd. są nazwami urządzeń systemu — nie mogą być nazwą załącznika.
-        if (ReservedNames.Contains(stem))
+        if (ReservedNames.Contains(stem.Split('.')[0]))
         {
-            // Only the stem is compared, so "nul.txt" becomes "_nul.txt".
+            // The text before the first dot is compared, so "nul.txt" becomes "_nul.txt" and
+            // "nul.tar.gz" becomes "_nul.tar.gz".
             stem = "_" + stem;
         }
 

@@ -57,6 +57,21 @@ public class MessageReadingTests
     }
 
     [Fact]
+    public async Task Attachment_named_after_a_device_gets_a_prefix_whatever_its_extensions()
+    {
+        var path = WriteEml(TestMessages.NewFolder(),
+            "From: a@example.com\r\nContent-Type: multipart/mixed; boundary=\"b\"\r\n\r\n" +
+            "--b\r\nContent-Type: text/plain\r\n\r\ntekst\r\n" +
+            "--b\r\nContent-Disposition: attachment; filename=\"nul.txt\"\r\n\r\nx\r\n" +
+            "--b\r\nContent-Disposition: attachment; filename=\"CON.tar.gz\"\r\n\r\nx\r\n" +
+            "--b--\r\n");
+
+        var message = await new EmlReader().ReadSummaryAsync(path);
+
+        Assert.Equal(["_nul.txt", "_CON.tar.gz"], message.Attachments.Select(a => a.FileName));
+    }
+
+    [Fact]
     public async Task Html_only_eml_gets_text_made_from_the_html()
     {
         var path = WriteEml(TestMessages.NewFolder(),
