@@ -735,7 +735,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        string mboxPath = _currentMessage.FilePath;
+        string messagePath = _currentMessage.FilePath;
         string previousStatus = EmlLoadStatusText.Text;
         _isBusy = true;
         UpdateButtons();
@@ -755,7 +755,7 @@ public sealed partial class MainWindow : Window
 
             EmlLoadStatusText.Text = "Zapisywanie załącznika...";
             var result = await MessageAttachments.SaveAsync(
-                mboxPath, attachment, destination.Path);
+                messagePath, attachment, destination.Path);
             EmlLoadStatusText.Text = result.Blocked
                 ? $"Zapisano załącznik: {attachment.FileName}."
                 : $"Zapisano załącznik: {attachment.FileName} (bez oznaczenia pochodzenia z internetu).";
