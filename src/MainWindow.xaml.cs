@@ -678,7 +678,7 @@ public sealed partial class MainWindow : Window
         }
 
         // 50 or more attachments are labelled as possibly incomplete.
-        AttachmentsTitle.Text = attachments.Count >= 50
+        AttachmentsTitle.Text = attachments.Count >= MessageAttachments.MaxListed
             ? $"Załączniki (pokazano pierwsze {attachments.Count}; mogą być kolejne)"
             : $"Załączniki ({attachments.Count})";
 
