@@ -32,12 +32,12 @@ internal sealed class EmlReader
 
         var body = message.TextBody;
         var html = message.HtmlBody;
-        var bodyIsHtml = false;
+        var textConvertedFromHtml = false;
         // Niektóre klienty wypełniają tylko HTML — wtedy tekst treści powstaje z HTML-a, jak w MsgFileReader.
         if (string.IsNullOrWhiteSpace(body) && !string.IsNullOrWhiteSpace(html))
         {
             body = new HtmlToText().Convert(html);
-            bodyIsHtml = true;
+            textConvertedFromHtml = true;
         }
 
         // MimeKit reports a missing or unreadable Date header as DateTimeOffset.MinValue.
@@ -48,7 +48,7 @@ internal sealed class EmlReader
             message.Subject ?? string.Empty,
             message.Date == DateTimeOffset.MinValue ? null : message.Date,
             body,
-            bodyIsHtml,
+            textConvertedFromHtml,
             string.IsNullOrWhiteSpace(html) ? null : html)
         {
             InlineImages = ReadInlineImages(message, html),

@@ -65,14 +65,14 @@ internal static class MsgFileReader
 
         var body = message.BodyText;
         var html = message.BodyHtml;
-        var bodyIsHtml = false;
-        // bodyIsHtml marks that the plain text was derived from HTML rather than stored in the
-        // file.
+        var textConvertedFromHtml = false;
+        // textConvertedFromHtml marks that the plain text was derived from HTML rather than stored
+        // in the file.
         if (string.IsNullOrWhiteSpace(body) && !string.IsNullOrWhiteSpace(html))
         {
             // Niektóre klienty wypełniają tylko HTML — wtedy tekst treści powstaje z HTML-a.
             body = new HtmlToText().Convert(html);
-            bodyIsHtml = true;
+            textConvertedFromHtml = true;
         }
 
         // Inline images and attachments are read in the initializer, before the message is
@@ -84,7 +84,7 @@ internal static class MsgFileReader
             message.Subject ?? string.Empty,
             sentOn,
             body,
-            bodyIsHtml,
+            textConvertedFromHtml,
             string.IsNullOrWhiteSpace(html) ? null : html)
         {
             InlineImages = string.IsNullOrWhiteSpace(html)
