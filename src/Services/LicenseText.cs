@@ -63,7 +63,7 @@ internal static class LicenseText
             AccessKind.Locked => (InfoBarSeverity.Error,
                 "Licencja wygasła",
                 "Okres przejściowy minął. Otwieranie wiadomości jest zablokowane. Wprowadź nowy klucz licencyjny."),
-            _ => ((InfoBarSeverity, string, string)?)null
+            _ => null
         };
         if (banner is not { } b)
         {
