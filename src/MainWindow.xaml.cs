@@ -645,11 +645,10 @@ public sealed partial class MainWindow : Window
 
     private void ShowHeaders(EmlMessageSummary message)
     {
-        string date = message.Date?.ToString("yyyy-MM-dd HH:mm:ss zzz") ?? "(brak daty)";
         SubjectText.Text = HeaderOrPlaceholder(message.Subject);
         FromText.Text = HeaderOrPlaceholder(message.From);
         ToText.Text = "Do: " + HeaderOrPlaceholder(message.To);
-        DateText.Text = date;
+        DateText.Text = message.Date?.ToString("yyyy-MM-dd HH:mm:ss zzz") ?? "(brak daty)";
 
         AvatarText.Text = GetInitials(message.From);
         // For example, "Ab" sums to 65 + 98 = 163, and 163 % 7 = 2, which gives (255, 149, 0).

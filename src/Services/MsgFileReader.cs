@@ -61,7 +61,6 @@ internal static class MsgFileReader
 
         var to = message.GetEmailRecipients(MsgReader.Outlook.RecipientType.To, false, false)
                  ?? string.Empty;
-        var sentOn = message.SentOn;
 
         var body = message.BodyText;
         var html = message.BodyHtml;
@@ -82,7 +81,7 @@ internal static class MsgFileReader
             from,
             to,
             message.Subject ?? string.Empty,
-            sentOn,
+            message.SentOn,
             body,
             textConvertedFromHtml,
             string.IsNullOrWhiteSpace(html) ? null : html)
