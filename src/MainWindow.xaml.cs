@@ -514,7 +514,7 @@ public sealed partial class MainWindow : Window
 
     private async void OpenEmlButton_Click(object sender, RoutedEventArgs e)
     {
-        await OpenMessageAsync(droppedPath: null);
+        await OpenMessageAsync(path: null);
     }
 
     private void Root_DragOver(object sender, DragEventArgs e)
@@ -589,7 +589,7 @@ public sealed partial class MainWindow : Window
         DropOutline.Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, 199, 199, 204));
     }
 
-    private async Task OpenMessageAsync(string? droppedPath)
+    private async Task OpenMessageAsync(string? path)
     {
         // Busy is checked before the license, so a second open while one is running is ignored.
         // The license dialog may appear before the picker.
@@ -598,7 +598,7 @@ public sealed partial class MainWindow : Window
         _isBusy = true;
         UpdateButtons();
         string previousStatus = EmlLoadStatusText.Text;
-        string? selectedPath = droppedPath;
+        string? selectedPath = path;
 
         try
         {
