@@ -676,7 +676,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // 50 or more attachments are labelled as possibly incomplete.
+        // A list that reached MaxListed (50) is labelled as possibly incomplete.
         AttachmentsTitle.Text = attachments.Count >= MessageAttachments.MaxListed
             ? $"Załączniki (pokazano pierwsze {attachments.Count}; mogą być kolejne)"
             : $"Załączniki ({attachments.Count})";
